@@ -17,3 +17,8 @@ public sealed record GuideCell(
 /// Time label placed along the guide timeline at Left.
 /// </summary>
 public sealed record GuideTime(string Text, double Left);
+
+/// <summary>
+/// One channel's row in the guide: its cells inside the guide's window.
+/// </summary>
+public sealed record GuideRow(M3UStream Stream, IReadOnlyList<GuideCell> Cells);

@@ -119,7 +119,7 @@ public static class AdBreak
                 if (fetched is not var (text, final)) continue;
 
                 // Stop only once a media playlist with segments lists no break segment.
-                if (StreamCheck.ReadPlaylist(text, final).kind == StreamCheck.PlaylistKind.Media
+                if (StreamCheck.ReadPlaylist(text, final).Kind == StreamCheck.PlaylistKind.Media
                     && Segments(text, final).Count > 0
                     && !InBreak(text, final))
                     return true;

@@ -273,3 +273,18 @@ public sealed class Gamepad
     [DllImport("xinput1_4.dll")]
     private static extern uint XInputGetState(uint dwUserIndex, out XINPUT_STATE pState);
 }
+
+/// <summary>The controller's buttons; the four directions come first, which Gamepad.IsDirection relies on.</summary>
+public enum GamepadButton
+{
+    Up,
+    Down,
+    Left,
+    Right,
+    A,
+    B,
+    X,
+    Y,
+    Start,
+    Back
+}
