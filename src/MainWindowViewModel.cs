@@ -26,7 +26,7 @@ public partial class MainWindowViewModel : ObservableObject
     //? filters
     public const string NotListed = "?";
 
-    public ChoiceFilter Providers { get; } = new(Properties.Settings.Default.Playlists, "All playlists",
+    public ChoiceFilter Providers { get; } = new(M3UStation.MovePlaylists(Properties.Settings.Default.Playlists), "All playlists",
         "No playlists", "playlists", value =>
         {
             Properties.Settings.Default.Playlists = value;
@@ -1412,7 +1412,7 @@ public partial class MainWindowViewModel : ObservableObject
         new()
         {
             Name = "Samsung TV Plus",
-            Url = "https://raw.githubusercontent.com/example-user/samsungtvplus/main/output/samsung_tvplus.m3u"
+            Url = M3UStation.SamsungPlaylist
         },
         new()
         {
@@ -1499,7 +1499,7 @@ public partial class MainWindowViewModel : ObservableObject
         }
 
         // Settings that are missing or corrupt fall back to the default playlists.
-        List<M3UStation> data = TryDeserialize<List<M3UStation>>(Properties.Settings.Default.Providers) ??
+        List<M3UStation> data = TryDeserialize<List<M3UStation>>(M3UStation.MovePlaylists(Properties.Settings.Default.Providers)) ??
                                 DefaultProviders();
         foreach (var c in data)
         {
@@ -1728,7 +1728,7 @@ public partial class MainWindowViewModel : ObservableObject
             var c = new M3UStation
             {
                 Name = AddProviderName.Trim(),
-                Url = AddProviderUrl.Trim()
+                Url = M3UStation.MovePlaylists(AddProviderUrl.Trim())
             };
             c.GuideLoaded += Provider_GuideLoaded;
 
