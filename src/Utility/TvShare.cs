@@ -55,7 +55,8 @@ public sealed class TvShare
     /// <summary>Starts, restarts on a new port, or stops.</summary>
     public void Update(bool run, int port)
     {
-        if (run == IsRunning && (!run || port == Port)) return;
+        // nothing to do: running on that port already, or stopped with no error left to clear
+        if (run ? IsRunning && port == Port : !IsRunning && Error == null) return;
         Stop();
         Error = null;
         Port = port;

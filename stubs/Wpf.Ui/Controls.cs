@@ -117,8 +117,9 @@ namespace Wpf.Ui.Markup
         public ApplicationTheme Theme { get; set; }
     }
 
-    /// <summary>The controls' styles; empty here.</summary>
+    /// <summary>The controls' styles: here only a plain one for the button, which views base theirs on.</summary>
     public class ControlsDictionary : ResourceDictionary
     {
+        public ControlsDictionary() => Add(typeof(Controls.Button), new Style(typeof(Controls.Button)));
     }
 }
