@@ -1,5 +1,6 @@
 using System.Windows;
 using BravoTra.Diagnostics;
+using TVBrowser.Licensing;
 
 namespace TVBrowser
 {
@@ -11,7 +12,7 @@ namespace TVBrowser
         private Mutex? _instance;
         private bool _crashed;
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             AppLog.Init("TVBrowser");
 
@@ -34,6 +35,12 @@ namespace TVBrowser
             AppDomain.CurrentDomain.UnhandledException += (_, args) =>
                 CrashReporter.Handled((Exception)args.ExceptionObject, "Unhandled exception off the UI thread");
             SessionEnding += (_, _) => (MainWindow as MainWindow)?.AllowExit();
+
+            // The view model and the playlists read IsLicensed as they are made: a kept key goes to
+            // the licence server again first, and only its answer unlocks this run.
+            var keptKey = TVBrowser.Properties.Settings.Default.LicenceKey;
+            if (!string.IsNullOrEmpty(keptKey))
+                await LicenceState.ActivateAsync(keptKey);
 
             var window = new MainWindow();
             MainWindow = window;

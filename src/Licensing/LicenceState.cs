@@ -11,12 +11,13 @@ namespace TVBrowser.Licensing;
 /// </summary>
 public static class LicenceState
 {
-    /// <summary>True only once the licence server has accepted a key on this PC.</summary>
-    public static bool IsLicensed => !string.IsNullOrEmpty(Properties.Settings.Default.LicenceKey);
+    /// <summary>True only once the licence server has accepted a key in this run.</summary>
+    public static bool IsLicensed { get; private set; }
 
     public static Licence Licence { get; } = new();
 
-    /// <summary>Asks the licence server to accept the key, and keeps it on this PC when it does.</summary>
+    /// <summary>Asks the licence server to accept the key, and keeps it on this PC when it does.
+    /// App sends a kept key again at start, so a copy is unlocked only while the server accepts it.</summary>
     public static async Task<ActivationResult> ActivateAsync(string key)
     {
         key = key.Trim();
@@ -26,6 +27,7 @@ public static class LicenceState
             var answer = (await response.Content.ReadAsStringAsync()).Trim();
             if (response.StatusCode != HttpStatusCode.OK)
                 return new ActivationResult(false, answer.Length > 0 ? answer : "That key wasn't accepted.");
+            IsLicensed = true;
             Properties.Settings.Default.LicenceKey = key;
             Properties.Settings.Default.Save();
             return new ActivationResult(true, "Unlocked on this PC.");

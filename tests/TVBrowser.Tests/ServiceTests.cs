@@ -33,7 +33,9 @@ public class ServiceTests
     {
         using var service = new ServiceStandIn("1.0.0");
         Properties.Settings.Default.ServiceUrl = service.Url;
-        var result = await LicenceState.ActivateAsync("ABCD-EFGH");
+        Properties.Settings.Default.LicenceKey = "ABCD-EFGH";
+        Assert.False(LicenceState.IsLicensed);
+        var result = await LicenceState.ActivateAsync(Properties.Settings.Default.LicenceKey);
         Assert.False(result.Ok);
         Assert.Equal("This product key isn't valid.", result.Message);
         Assert.False(LicenceState.IsLicensed);
