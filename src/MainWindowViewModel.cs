@@ -1109,7 +1109,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         "Fill" => SymbolRegular.ZoomFit24,
         "Stretch" => SymbolRegular.ResizeImage24,
-        _ => SymbolRegular.FitToWidth24
+        _ => SymbolRegular.AutoFitWidth24
     };
 
     public string VideoSizeToolTip => $"Video size: {VideoSizeLabel}. Click for the next one (Z)";

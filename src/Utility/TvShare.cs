@@ -128,34 +128,34 @@ public sealed class TvShare
             try
             {
                 var stream = client.GetStream();
-                var path = await ReadPathAsync(stream, stop);
-                if (path == null) return;
+                // a HEAD gets the status and headers a GET would, with no body
+                if (await ReadRequestAsync(stream, stop) is not var (path, head)) return;
                 // the addresses in the playlist are the one the TV reached this PC at
                 var local = (IPEndPoint)client.Client.LocalEndPoint!;
                 var root = $"http://{local.Address.MapToIPv4()}:{local.Port}";
 
                 if (path == "/tvbrowser.m3u")
                     await ReplyAsync(stream, "200 OK", "audio/x-mpegurl; charset=utf-8",
-                        Encoding.UTF8.GetBytes(Playlist(await _dispatcher.InvokeAsync(_lineup), root)), stop);
+                        Encoding.UTF8.GetBytes(Playlist(await _dispatcher.InvokeAsync(_lineup), root)), head, stop);
                 else if (path == "/guide.xml")
                     await ReplyAsync(stream, "200 OK", "application/xml; charset=utf-8",
-                        Guide(await _dispatcher.InvokeAsync(_lineup)), stop);
+                        Guide(await _dispatcher.InvokeAsync(_lineup)), head, stop);
                 else if (path.StartsWith("/channel/", StringComparison.Ordinal))
                 {
                     var key = path["/channel/".Length..];
                     var channel = await _dispatcher.InvokeAsync(() => _find(key));
                     if (channel == null)
-                        await ReplyAsync(stream, "404 Not Found", "text/plain", "No such channel"u8.ToArray(), stop);
+                        await ReplyAsync(stream, "404 Not Found", "text/plain", "No such channel"u8.ToArray(), head, stop);
                     else
                         await WriteHeadAsync(stream, $"302 Found\r\nLocation: {channel.Url}\r\nContent-Length: 0", stop);
                 }
                 else if (path == "/now.ts")
                 {
                     await WriteHeadAsync(stream, "200 OK\r\nContent-Type: video/mp2t", stop);
-                    await Restream.ServeAsync(stream, stop);
+                    if (!head) await Restream.ServeAsync(stream, stop);
                 }
                 else
-                    await ReplyAsync(stream, "404 Not Found", "text/plain", "Not found"u8.ToArray(), stop);
+                    await ReplyAsync(stream, "404 Not Found", "text/plain", "Not found"u8.ToArray(), head, stop);
             }
             catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException
                                            or ObjectDisposedException or InvalidOperationException)
@@ -165,8 +165,9 @@ public sealed class TvShare
         }
     }
 
-    /// <summary>The path of a GET or HEAD request, once its headers are in; null for anything else.</summary>
-    private static async Task<string?> ReadPathAsync(NetworkStream stream, CancellationToken stop)
+    /// <summary>The path of a GET or HEAD request, and whether it is a HEAD, once its headers are in;
+    /// null for anything else.</summary>
+    private static async Task<(string Path, bool Head)?> ReadRequestAsync(NetworkStream stream, CancellationToken stop)
     {
         var head = new List<byte>();
         var buffer = new byte[1024];
@@ -179,16 +180,17 @@ public sealed class TvShare
             if (!text.Contains("\r\n\r\n")) continue;
             var request = text[..text.IndexOf("\r\n", StringComparison.Ordinal)].Split(' ');
             if (request.Length < 2 || request[0] is not ("GET" or "HEAD")) return null;
-            return request[1].Split('?')[0];
+            return (request[1].Split('?')[0], request[0] == "HEAD");
         }
 
         return null;
     }
 
-    private static async Task ReplyAsync(NetworkStream stream, string status, string type, byte[] body, CancellationToken stop)
+    private static async Task ReplyAsync(NetworkStream stream, string status, string type, byte[] body, bool head,
+        CancellationToken stop)
     {
         await WriteHeadAsync(stream, $"{status}\r\nContent-Type: {type}\r\nContent-Length: {body.Length}", stop);
-        await stream.WriteAsync(body, stop);
+        if (!head) await stream.WriteAsync(body, stop);
     }
 
     private static Task WriteHeadAsync(NetworkStream stream, string statusAndHeaders, CancellationToken stop) =>

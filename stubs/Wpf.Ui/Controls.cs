@@ -13,7 +13,7 @@ namespace Wpf.Ui.Controls
 
     public enum SymbolRegular
     {
-        Dismiss24, FitToWidth24, FullScreenMaximize24, FullScreenMinimize24, ResizeImage24, Subtract24, ZoomFit24
+        AutoFitWidth24, Dismiss24, FullScreenMaximize24, FullScreenMinimize24, ResizeImage24, Subtract24, ZoomFit24
     }
 
     public class Button : System.Windows.Controls.Button
