@@ -30,6 +30,7 @@ namespace TVBrowser
         private DispatcherTimer? _timer;
         private long _lastTime;
         private Media? _media;
+        private Media? _playedMedia; // the last media handed to the player, only touched on its worker
         private readonly PlayerWorker _player = new PlayerWorker();
         private int _playerCallsPending;
         private long _playerTime;
@@ -637,6 +638,9 @@ namespace TVBrowser
                 // them.
                 if (stopFirst) Player.Stop();
                 Player.Play(media);
+                // The media played before is released once the player has moved on from it.
+                if (!ReferenceEquals(_playedMedia, media)) _playedMedia?.Dispose();
+                _playedMedia = media;
                 // A scale of 0 makes the player fit the video to the view.
                 Player.Scale = 0f; // fit to the view
                 // The time is reset to 0 after Play, so the watchdog sees a fresh start rather
@@ -1599,6 +1603,9 @@ namespace TVBrowser
             // The icon is hidden before it is disposed so that it leaves the tray at once.
             _tray.Visible = false;
             _tray.Dispose();
+            // The icon doesn't take its menu and picture with it, and each tray visit makes new ones.
+            _tray.ContextMenuStrip?.Dispose();
+            _tray.Icon?.Dispose();
             _tray = null;
 
             _sharingInTray = false;

@@ -1762,6 +1762,8 @@ public partial class MainWindowViewModel : ObservableObject
         ChannelProviders.Remove(s);
         // its storage goes with it, and the guide it had left in memory does too
         s.ForgetKept();
+        // its favorites and hidden channels leave those lists with it
+        MergeAllIntoSystemStations();
         SaveProviders();
         UpdateProviderChoices();
         PlaylistsChanged();

@@ -94,6 +94,7 @@ public partial class MediaItem : ObservableObject
             return;
         }
 
+        var replaced = _media;
         _media = new Media(_libVLC, source);
         _media.AddOption(":rtsp-tcp");
 
@@ -105,6 +106,8 @@ public partial class MediaItem : ObservableObject
         _player.Run(() =>
         {
             MediaPlayer!.Play(media);
+            // The media played before is released once the player has moved on from it.
+            replaced?.Dispose();
             // Volume is set again after Play so that a value set before the player existed still
             // applies.
             MediaPlayer.Volume = _volume;

@@ -123,7 +123,7 @@ public sealed class TvGuide
         var bytes = await Http.GetByteArrayAsync(url);
         var now = DateTimeOffset.UtcNow;
         var guide = await Task.Run(() => FromBytes(bytes, now));
-        DiskCache.WriteAsync(KeptPath(url), bytes);
+        await DiskCache.WriteAsync(KeptPath(url), bytes);
         // Drops the remembered read of the old file, so the next GetKeptAsync reads the one just
         // written.
         Kept.Remove(url);

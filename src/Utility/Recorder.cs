@@ -335,9 +335,10 @@ public sealed class Recorder
 
     /// <summary>
     /// LibVLC's chain parser treats backslashes as escapes. Windows takes
-    /// forward slashes just as well.
+    /// forward slashes just as well; an apostrophe, which would end the
+    /// quoted dst, is escaped.
     /// </summary>
-    private static string ChainPath(string path) => path.Replace('\\', '/');
+    private static string ChainPath(string path) => path.Replace('\\', '/').Replace("'", "\\'");
 
 }
 

@@ -160,14 +160,26 @@ public sealed class Restream
             try
             {
                 HttpResponseMessage response;
-                var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{_port}{LocalPath}");
-                try
+                // A player just started may not be listening yet: a refused connect is tried again
+                // until the player has had NoStartAfter to come up.
+                var since = Environment.TickCount64;
+                while (true)
                 {
-                    response = await Local.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-                }
-                catch (Exception ex) when (ex is HttpRequestException or SocketException or InvalidOperationException or TaskCanceledException)
-                {
-                    return;
+                    var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{_port}{LocalPath}");
+                    try
+                    {
+                        response = await Local.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+                        break;
+                    }
+                    catch (HttpRequestException ex) when (ex.HttpRequestError == HttpRequestError.ConnectionError
+                                                          && Environment.TickCount64 - since < NoStartAfter.TotalMilliseconds)
+                    {
+                        await Task.Delay(250, ct);
+                    }
+                    catch (Exception ex) when (ex is HttpRequestException or SocketException or InvalidOperationException or TaskCanceledException)
+                    {
+                        return;
+                    }
                 }
 
                 using (response)

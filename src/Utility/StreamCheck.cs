@@ -177,8 +177,8 @@ public static class StreamCheck
     /// <summary>A page arriving is not a stream arriving.</summary>
     internal static bool LooksLikePage(byte[] bytes)
     {
-        // Only the first 64 bytes are looked at, decoded as ASCII and lowercased.
-        string start = Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 64)).TrimStart().ToLowerInvariant();
+        // Only the first 64 bytes are looked at, decoded as UTF-8 without a byte order mark and lowercased.
+        string start = Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 64)).TrimStart(ByteOrderMark).TrimStart().ToLowerInvariant();
         return start.StartsWith("<!doctype html", StringComparison.Ordinal) || start.StartsWith("<html", StringComparison.Ordinal);
     }
 
