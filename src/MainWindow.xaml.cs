@@ -1603,7 +1603,7 @@ namespace TVBrowser
             // The icon is hidden before it is disposed so that it leaves the tray at once.
             _tray.Visible = false;
             _tray.Dispose();
-            // The icon doesn't take its menu and picture with it, and each tray visit makes new ones.
+            // Disposing the tray icon leaves its menu and picture, and each tray visit makes new ones.
             _tray.ContextMenuStrip?.Dispose();
             _tray.Icon?.Dispose();
             _tray = null;
