@@ -20,13 +20,13 @@ namespace TVBrowser.Models;
 public partial class M3UStation : ObservableObject
 {
     [ObservableProperty]
-    public string _name = string.Empty;
+    private string _name = string.Empty;
 
     [ObservableProperty]
-    public string _url = string.Empty;
+    private string _url = string.Empty;
 
     [ObservableProperty]
-    public bool _isEnabled = true;
+    private bool _isEnabled = true;
 
     [JsonIgnore] public ObservableCollection<M3UStream> ChannelStreams { get; set; } = [];
 
